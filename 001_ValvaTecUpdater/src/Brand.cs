@@ -12,6 +12,7 @@ namespace ValvaTec.Updater
         public const string RegistryProductName = "Safe Shopping";
         public const bool UseDalrotiaRegistryId = true;
         public const string BrandName = "Dalrotia";
+        public const string DalrotiaCheckUrl = "https://update.dalrotia.example/";
         public const string BrabezaCheckUrl = "https://update.example/";
         /// <summary>
         /// This is a placeholder token.
