@@ -94,8 +94,8 @@ namespace ValvaTec.Updater
                 // The DispatcherTimer needs a running dispatcher on this thread, or Tick never
                 // fires and complete is never called.
                 var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Global.Config.RestartValidationDelaySec) };
-                // The timer is never stopped, so the validation and the callback repeat on every
-                // interval.
+                // DeferredRestartValidation stops the timer, so the validation and the callback run
+                // once.
                 timer.Tick += DeferredRestartValidation;
                 timer.Start();
             }
@@ -106,6 +106,7 @@ namespace ValvaTec.Updater
         private void DeferredRestartValidation(object sender, EventArgs e)
         {
             Log.Info("", "DeferredRestartValidation");
+            (sender as DispatcherTimer)?.Stop();
             _startVerified = ClientProcessUtils.IsClientRunning();
             _complete?.Invoke(_doCheck, _wasRunning, _checkpointState, _checkpointAge, _startRequested, _startVerified, _message);
         }
