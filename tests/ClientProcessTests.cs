@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Threading;
 using ValvaTec.Updater;
 using Xunit;
@@ -101,15 +102,16 @@ namespace ValvaTec.Tests
         }
 
         [Fact]
-        public void TheRestarterStartsTheClientAgainOnceItHasStopped()
+        public async Task TheRestarterStartsTheClientAgainOnceItHasStopped()
         {
             StartClient();
             var restart = new Restarter().WaitforStopThenRestartAndWaitForStart();
-            Thread.Sleep(1500);
+            await Task.Delay(1500);
             Assert.False(restart.IsCompleted);
             KillClient();
 
-            Assert.True(restart.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Same(restart, await Task.WhenAny(restart, Task.Delay(10000)));
+            await restart;
             Assert.True(ClientProcessUtils.IsClientRunning());
         }
 
