@@ -6,11 +6,21 @@ namespace ValvaTec.Updater
     /// when the user stopped it, the value "ShutdownMarker" when it shut down on purpose. A marker
     /// is set when its value is there and is not empty or "0".
     /// </summary>
+    internal static class PersistentMarker
+    {
+        internal static bool IsSet(string name)
+        {
+            var value = new AppRegistry(AppRegistry.CurrentUser, Global.Config.RegistryCompanyName,
+                Global.Config.RegistryProductName, Global.Config.RegistryRuntimeKey).GetValue(name, "");
+            return value != "" && value != "0";
+        }
+    }
+
     public static class PersistentStopMarker
     {
         public static bool IsSet()
         {
-            return PersistentShutdownMarker.IsSet("StopMarker");
+            return PersistentMarker.IsSet("StopMarker");
         }
     }
 
@@ -18,14 +28,7 @@ namespace ValvaTec.Updater
     {
         public static bool IsSet()
         {
-            return IsSet("ShutdownMarker");
-        }
-
-        internal static bool IsSet(string name)
-        {
-            var value = new AppRegistry(AppRegistry.CurrentUser, Global.Config.RegistryCompanyName,
-                Global.Config.RegistryProductName, Global.Config.RegistryRuntimeKey).GetValue(name, "");
-            return value != "" && value != "0";
+            return PersistentMarker.IsSet("ShutdownMarker");
         }
     }
 }
