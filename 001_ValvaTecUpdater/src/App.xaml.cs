@@ -278,9 +278,11 @@ namespace ValvaTec.Updater {
 
 		private void Check() {
 			Log.Info("Target=" + Global.Config.Target, "Check");
-			// With no Target nothing is checked and no termination is requested from here.
+			// With no Target nothing is checked and the program ends at once, as Launch does.
 			if(!string.IsNullOrEmpty(Global.Config.Target)) {	// Have no client to check on?
 				(new Checker()).CheckRunningAndRestartIfNot(CheckComplete);
+			} else {
+				TerminateImmediately();
 			}
 		}
 

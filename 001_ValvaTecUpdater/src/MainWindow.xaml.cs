@@ -29,7 +29,7 @@ namespace ValvaTec.Updater {
 
 		private string FormatLogMessage(Log.Level level, string context, string message) {
 			var t = DateTime.Now;
-			var fmt = "yy.MM.dd HH:mm:ss.";
+			var fmt = "yy.MM.dd HH:mm:ss";
 			return string.Format("{0}.{1:D3} {2} {3} {4}", t.ToString(fmt), t.Millisecond, level, context, message);
 		}
 

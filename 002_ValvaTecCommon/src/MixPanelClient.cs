@@ -28,14 +28,15 @@ namespace ValvaTec.Common
       // Attempt to send any pending messages to allow us to detect they've all gone.
       SendPendingMessages();
       bool noMessages;
-      lock(_messages) noMessages = _messages.Count == 0;
+      lock(_messages)
+      {
+        noMessages = _messages.Count == 0;
+        // Stored under the lock, so a send that completes after the check finds the callback.
+        if(!noMessages) WhenAllIsSaidAndDone = callback;
+      }
       if(noMessages)
       {
         if(callback != null) callback();
-      }
-      else
-      {
-        WhenAllIsSaidAndDone = callback;
       }
     }
 
@@ -332,7 +333,7 @@ namespace ValvaTec.Common
       }
 
       // Runs after every completion, success or failure, so a pending WhenAllIsSaidAndDone fires
-      // as soon as the queue drains.
+      // once, as soon as the queue drains.
       CheckAllIsSaidAndDone();
     }
 
@@ -342,7 +343,13 @@ namespace ValvaTec.Common
       {
         var noMessages = false;
         lock(_messages) noMessages = _messages.Count == 0;
-        if(noMessages) WhenAllIsSaidAndDone?.Invoke();
+        if(noMessages)
+        {
+          // Cleared before it runs, so a later completion with an empty queue does not run it again.
+          var callback = WhenAllIsSaidAndDone;
+          WhenAllIsSaidAndDone = null;
+          callback?.Invoke();
+        }
       }
     }
 
