@@ -45,7 +45,7 @@ namespace ValvaTec.Updater {
 			Log.Info("-----------------------------------------------", "Application_Startup");
 			Log.Info(string.Join(" ", Environment.GetCommandLineArgs().Select(x => "[" + x + "]" )), "Application_Startup");
 
-			// Tell the agregated library also to use our logging system
+			// Tell the aggregated library also to use our logging system
 			Common.Log.LogLevel = Common.Log.LevelFromString(Global.Config.LogLevels);
 			// Routes the shared library's log calls into this program's log by converting the
 			// level through its name, so both level enums must keep matching names.
@@ -69,8 +69,7 @@ namespace ValvaTec.Updater {
 			}
 
 			// Get commandline
-			var args = Environment.GetCommandLineArgs().ToList();
-				Global.Config.ParseCommandline(args);
+			Global.Config.ParseCommandline(Environment.GetCommandLineArgs().ToList());
 
 			// Leave here, after parsing argument --skip_clientid
 			if(!Global.Config.SkipClientId) {
@@ -121,7 +120,7 @@ namespace ValvaTec.Updater {
 				Global.Sentry.ClientId = Global.Config.ClientId;
 			}
 
-			// Mixpanel properties are always emptied by AsyncWithShutdownChecks
+			// Mixpanel properties start empty in the config
 			// Only copy over if empty
 			if(string.IsNullOrEmpty(Global.Config.MixPanelConfig.Language)) {
 				Global.Config.MixPanelConfig.Language = Global.Config.Culture;
@@ -262,7 +261,7 @@ namespace ValvaTec.Updater {
 			if(nothingHappened) {
 				TerminateImmediately();
 			} else {
-				// Other modes should not be themselves done by furher modes
+				// The timer ends the program if the analytics send stalls
 				TerminateIn(Global.Config.MixPanelConfig.ShutdownMaxAsyncWaitSec);
 			}
 		}
@@ -272,7 +271,7 @@ namespace ValvaTec.Updater {
 		/// waits for the restart sequence.
 		/// </summary>
 		private async void Restart() {
-			await (new Restarter()).WaitforStopThenRestartAndWaitForStart();
+			await (new Restarter()).WaitForStopThenRestartAndWaitForStart();
 			TerminateImmediately();
 		}
 
@@ -287,7 +286,7 @@ namespace ValvaTec.Updater {
 		}
 
 		private void CheckComplete(bool doCheck, bool clientRunning, string checkpointState, int checkpointAge, bool startIntended, bool clientStarted, string message) {
-			// AsytncWithShutdown.Done -> Report message if some problem
+			// Checker done -> Report message if some problem
 
 			bool hasProblem = false;
 
@@ -317,7 +316,7 @@ namespace ValvaTec.Updater {
 					WhenAllIsSaidAndDone = TerminateImmediately
 				}.ClientCheckEvent(doCheck, clientRunning, checkpointState, checkpointAge, startIntended, clientStarted, message);
 
-				// Other modes should not be themselves done by furher modes
+				// The timer ends the program if the analytics send stalls
 				TerminateIn(Global.Config.MixPanelConfig.ShutdownMaxAsyncWaitSec);
 			} else {
 				TerminateImmediately();
@@ -337,56 +336,56 @@ namespace ValvaTec.Updater {
 		private void CreateLaunchTask() {
 			try {
 				MakeTaskScheduler().CreateLaunchTask();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "CreateLaunchTask");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "CreateLaunchTask");
 			}
 		}
 
 		private void DeleteLaunchTask() {
 			try {
 				MakeTaskScheduler().DeleteLaunchTask();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "DeleteLaunchTask");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "DeleteLaunchTask");
 			}
 		}
 
 		private void CreateCheckTask() {
 			try {
 				MakeTaskScheduler().CreateCheckTask();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "CreateCheckTask");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "CreateCheckTask");
 			}
 		}
 
 		private void DeleteCheckTask() {
 			try {
 				MakeTaskScheduler().DeleteCheckTask();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "DeleteCheckTask");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "DeleteCheckTask");
 			}
 		}
 
 		private void CreateUpdateTask() {
 			try {
 				MakeTaskScheduler().CreateUpdateTask();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "CreateUpdateTask");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "CreateUpdateTask");
 			}
 		}
 
 		private void DeleteUpdateTask() {
 			try {
 				MakeTaskScheduler().DeleteUpdateTask();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "DeleteUpdateTask");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "DeleteUpdateTask");
 			}
 		}
 
 		private void CleanupTaskScheduler() {
 			try {
 				MakeTaskScheduler().CleanupTaskScheduler();
-			} catch(Exception ex__) {
-				Global.Sentry.Log(ex__, "CleanupTaskScheduler");
+			} catch(Exception ex) {
+				Global.Sentry.Log(ex, "CleanupTaskScheduler");
 			}
 		}
 
@@ -478,7 +477,7 @@ namespace ValvaTec.Updater {
 				WhenAllIsSaidAndDone = TerminateImmediately
 			}.UninstallEvent();
 
-			// Other modes should not be themselves done by furher modes
+			// The timer ends the program if the analytics send stalls
 			TerminateIn(Global.Config.MixPanelConfig.ShutdownMaxAsyncWaitSec);
 		}
 
@@ -526,7 +525,7 @@ namespace ValvaTec.Updater {
 		}
 
 		private void Application_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e) {
-			// Report environment details besides standack crash reduction 
+			// Report environment details besides the standard crash handling
 			if(e.Exception != null) {
 				if(Global.Config.SentryEnabled){
 					Global.Sentry.Send(e.Exception, "Terminating", "Application_DispatcherUnhandledException");
@@ -537,12 +536,12 @@ namespace ValvaTec.Updater {
 
 		private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e) {
 			// Report environment details
-			var object_ = e.ExceptionObject as Exception;
-			if(object_ != null) {
+			var exception = e.ExceptionObject as Exception;
+			if(exception != null) {
 				if(Global.Config.SentryEnabled){
-					Global.Sentry.Send(object_, "Terminating", "CurrentDomain_UnhandledException");
+					Global.Sentry.Send(exception, "Terminating", "CurrentDomain_UnhandledException");
 				}
-				Log.Error(object_, "CurrentDomain_UnhandledException");
+				Log.Error(exception, "CurrentDomain_UnhandledException");
 			}
 		}
 

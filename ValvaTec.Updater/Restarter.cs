@@ -8,7 +8,7 @@ namespace ValvaTec.Updater
     /// </summary>
     public class Restarter
     {
-        public async Task WaitforStopThenRestartAndWaitForStart()
+        public async Task WaitForStopThenRestartAndWaitForStart()
         {
             if (!await WaitUntilRunningIs(false))
             {

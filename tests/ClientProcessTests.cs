@@ -104,7 +104,7 @@ namespace ValvaTec.Tests
         public async Task TheRestarterStartsTheClientAgainOnceItHasStopped()
         {
             StartClient();
-            var restart = new Restarter().WaitforStopThenRestartAndWaitForStart();
+            var restart = new Restarter().WaitForStopThenRestartAndWaitForStart();
             await Task.Delay(1500);
             Assert.False(restart.IsCompleted);
             KillClient();
