@@ -21,9 +21,9 @@ namespace ValvaTec.Updater
             // if TLS 1.2 is requested by config, set it globally for .NET.
             if (Global.Config.UseTls12)
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            // due time is in millisecs; -1 = no periodic signalling
+            // due time is in millisecs; Timeout.Infinite = no periodic signalling
             _executionLimit = new Timer(ExecutionLimitTick, null,
-                Global.Config.ExecutionLimitSec*1000, -1);
+                Global.Config.ExecutionLimitSec*1000, Timeout.Infinite);
             // Brand selects the pipeline; any unknown name falls through to the Brabeza set.
             switch (Global.Config.BrandName)
             {
@@ -43,7 +43,7 @@ namespace ValvaTec.Updater
                     break;
                 default:
                     // These names get Dalrotia products through the Brabeza pipeline. The name is
-                    // rewritten before line 169 so the query carries the real brand.
+                    // rewritten before the query builder gets it, so the query carries the real brand.
                     if (Global.Config.BrandName == "_DalrotiaUpdateViaBrabeza") Global.Config.BrandName = "Dalrotia";
                     if (Global.Config.BrandName == "_DalrotiaUpdateViaBrabezaNext") Global.Config.BrandName = "DalrotiaNext";
                     if (!string.IsNullOrEmpty(Global.Config.CheckUrl)) Global.Config.BrabezaCheckUrl = Global.Config.CheckUrl;
